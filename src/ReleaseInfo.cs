@@ -72,7 +72,7 @@ internal static class ReleaseInfo
     /// </summary>
     public static readonly DownloadPart[] PatchParts = new[]
     {
-        new DownloadPart("https://downloads.heritage.example/releases/Heritage_Patch_2026-08-08_GroundSurfaceHotfix_v5.zip", 79273640L)
+        new DownloadPart("https://downloads.heritage.example/releases/Heritage_Patch_2026-08-08_GroundSurfaceHotfix_v5.zip", PatchTotalBytes)
     };
     /// <summary>
     /// Paths are relative to the client root; each entry's length and SHA-256 describe the file
@@ -80,7 +80,7 @@ internal static class ReleaseInfo
     /// </summary>
     public static readonly FileSpec[] PatchFiles = new[]
     {
-        new FileSpec("Windows/Heritage/Binaries/Win64/Heritage-Win64-Shipping.exe", 144324608L, "379E395A7AC5371D4C792951B862E51F0169F0D371E2A7ACA2DE447E77DCB1EB"),
+        new FileSpec("Windows/Heritage/Binaries/Win64/Heritage-Win64-Shipping.exe", 144324608L, TargetShippingExeSha256),
         new FileSpec("Windows/Heritage/Content/Paks/global.ucas", 2644064L, "4513F95924A437656DB372A324D616B630897142ABEBD7378E08A23409FD00E3"),
         new FileSpec("Windows/Heritage/Content/Paks/global.utoc", 686L, "B2FCD8FD0A60845FD2240849AEC420E85B80C9656E2C33B8097A80BAFBF75943"),
         new FileSpec("Windows/Heritage/Content/Paks/Heritage-Windows_0_P.pak", 733902L, "A4E175CF7216FE7388C1194AE6E1BCAB97B99A6018D45370B2E5968FC685F84F"),
